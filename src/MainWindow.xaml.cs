@@ -1076,6 +1076,8 @@ namespace ConnectivitySender
 
 			// コールバックの設定
 			AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+			Application.Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
+			TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 		}
 
 		/// <summary>

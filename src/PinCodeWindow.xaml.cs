@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using ConnectivitySender.Tray;
 using Tools = ConnectivitySender.Tools;
 
 namespace ConnectivitySender

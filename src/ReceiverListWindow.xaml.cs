@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -1067,7 +1068,7 @@ namespace ConnectivitySender
             }
 
             // 受信者一覧ウインドウの一時停止状態を切り替える
-            InitiatePauseButtonUpdateTimer(receiverPause != 0, senderPause != 0);
+            InitiatePauseButtonUpdateTimer(receiverPause == 0, senderPause == 0);
         }
 
         private void ProcessBackChannelData(IntPtr context, IntPtr data, int dataSize, IntPtr param)

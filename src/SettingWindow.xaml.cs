@@ -96,6 +96,11 @@ namespace ConnectivitySender {
 			this.CaptionBar.Background = new System.Windows.Media.SolidColorBrush(color);
 		}
 
+		private void CheckUpdateText_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
+			// The answer is shown even when there is no update.
+			(Application.Current.MainWindow as MainWindow)?.CheckForUpdate(true);
+		}
+
 		private void AboutText_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
 			// In tray mode there is no owner, so the notice does not close together with this
 			// window when it loses focus.

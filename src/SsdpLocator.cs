@@ -8,6 +8,11 @@ using System.Net.NetworkInformation;
 
 namespace ConnectivitySender
 {
+    // 見つかった時のイベント (MainWindow.AddSsdpDevice)
+    public delegate void SsdpLocatorAddEventHandler(SsdpLocator sender, SsdpReceiverDev dev);
+    // 見つからなくなった時のイベント (MainWindow.RemoveSsdpDevice)
+    public delegate void SsdpLocatorRemoveEventHandler(SsdpLocator sender, string uuid);
+
     /// <summary>
     /// Finds receivers over SSDP by running one Rssdp locator per local unicast address. It reports
     /// adds as SsdpReceiverDev objects and removals by a 36-character uuid taken from the USN.
