@@ -22,7 +22,10 @@ namespace ConnectivitySender.Tools
 		}
 
 		public static IEnumerable<Screen> AllScreens {
-			get { return System.Windows.Forms.Screen.AllScreens.Select(ToScreen).ToList(); }
+			get {
+				double ratio = MagnificationRatio;
+				return System.Windows.Forms.Screen.AllScreens.Select(s => ToScreen(s, ratio)).ToList();
+			}
 		}
 
 		/// <summary>
@@ -31,13 +34,12 @@ namespace ConnectivitySender.Tools
 		public static Screen PrimaryScreen {
 			get {
 				var primary = System.Windows.Forms.Screen.PrimaryScreen;
-				return primary == null ? null : ToScreen(primary);
+				return primary == null ? null : ToScreen(primary, MagnificationRatio);
 			}
 		}
 
-		private static Screen ToScreen(System.Windows.Forms.Screen screen)
+		private static Screen ToScreen(System.Windows.Forms.Screen screen, double ratio)
 		{
-			double ratio = MagnificationRatio;
 			return new Screen(screen.DeviceName, screen.Primary, ToRect(screen.Bounds, ratio), ToRect(screen.WorkingArea, ratio));
 		}
 
