@@ -176,6 +176,10 @@ namespace ConnectivitySender
 					listWindow.Left = -100000;
 					listWindow.Top = -100000;
 				}
+
+				// The handle is made now, so that the window can own the settings window even
+				// when it has not been popped up yet.
+				new WindowInteropHelper(listWindow).EnsureHandle();
 			}
 
 			if (popupFlag) {

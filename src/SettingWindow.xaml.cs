@@ -97,7 +97,12 @@ namespace ConnectivitySender {
 		}
 
 		private void CheckUpdateText_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
-			// The answer is shown even when there is no update.
+			// The answer is shown even when there is no update. In tray mode this window closes
+			// first: the answer's message box would make it its owner, and this window closes as
+			// soon as the box takes the focus, taking the box with it.
+			if (VenderConfig.UseTrayIcon && !this.closingFlag) {
+				this.Close();
+			}
 			(Application.Current.MainWindow as MainWindow)?.CheckForUpdate(true);
 		}
 

@@ -262,13 +262,13 @@ namespace ConnectivitySender
                 return null;
             }
             // The 5 characters of "uuid:" are skipped and exactly 36 characters are taken, the
-            // 8-4-4-4-12 textual UUID form.
+            // 8-4-4-4-12 textual UUID form; fewer left fail the length check.
             int start = urn.IndexOf("uuid:");
             if (start < 0)
             {
                 return null;
             }
-            string uuid = urn.Substring(start + 5, 36);
+            string uuid = urn.Substring(start + 5, Math.Min(36, urn.Length - start - 5));
             if (uuid.Length != 36)
             {
                 return null;

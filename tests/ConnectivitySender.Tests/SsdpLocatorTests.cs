@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using ConnectivitySender.Tools;
 using Xunit;
@@ -82,16 +84,20 @@ namespace ConnectivitySender.Tests
             string uuidFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ConnectivityReceiver", "uuid");
             Directory.CreateDirectory(Path.GetDirectoryName(uuidFile));
             File.WriteAllText(uuidFile, local.Uuid + Environment.NewLine);
-            local.Start();
-            secure.Start();
             SsdpLocator locator = StartLocator();
             try
             {
+                // A USN whose uuid is too short is ignored, alive and byebye, and the locator
+                // goes on to find the receivers that announce themselves after it.
+                SendNotify("ssdp:alive", "urn:biz-quarilio:device:ConnectivityReceiver:1::uuid:1234");
+                SendNotify("ssdp:byebye", "urn:biz-quarilio:device:ConnectivityReceiver:1::uuid:1234");
+                local.Start();
+                secure.Start();
                 SsdpReceiverDev dev = WaitFor(added, d => d.Uuid == secure.Uuid);
                 Assert.Equal("conntcps://10.77.0.1:9602", dev.Url);
                 Assert.False(dev.RequirePin);
 
-                // Both answered the same search; the local one would have come in with the other.
+                // The local one announced itself first and would have come in with the other.
                 Thread.Sleep(500);
                 lock (added)
                 {
@@ -118,6 +124,16 @@ namespace ConnectivitySender.Tests
             Assert.True(locator.Start());
             locator.SearchDevice();
             return locator;
+        }
+
+        private static void SendNotify(string nts, string usn)
+        {
+            using (var client = new UdpClient(new IPEndPoint(TestAddress, 0)))
+            {
+                byte[] datagram = Encoding.UTF8.GetBytes("NOTIFY * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nLOCATION: http://10.77.0.1:1/description.xml\r\nNTS: "
+                    + nts + "\r\nUSN: " + usn + "\r\n\r\n");
+                client.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900));
+            }
         }
 
         private static T WaitFor<T>(List<T> reported, Func<T, bool> match)
