@@ -99,15 +99,23 @@ namespace ReceiverStandIn
         /// </summary>
         public void SendHid(string hex)
         {
+            SendToAll("HID " + hex);
+        }
+
+        /// <summary>
+        /// Sends one line to every connected sender.
+        /// </summary>
+        private void SendToAll(string line)
+        {
             lock (senders)
             {
                 foreach (SenderConnection sender in senders)
                 {
                     try
                     {
-                        sender.WriteLine("HID " + hex);
+                        sender.WriteLine(line);
                     }
-                    catch (IOException)
+                    catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                     {
                         // That sender is going away; its own thread forgets it.
                     }
@@ -230,10 +238,11 @@ namespace ReceiverStandIn
                         sender.WriteLine("RETRY");
                     }
                 }
+                // Every connected sender learns the new count, when one joins or leaves.
                 lock (senders)
                 {
                     senders.Add(sender);
-                    sender.WriteLine("OK " + senders.Count);
+                    SendToAll("OK " + senders.Count);
                 }
                 Log(hello.Substring(6) + " connected");
                 if (OfferFile != null)
@@ -264,7 +273,10 @@ namespace ReceiverStandIn
             {
                 lock (senders)
                 {
-                    senders.Remove(sender);
+                    if (senders.Remove(sender))
+                    {
+                        SendToAll("OK " + senders.Count);
+                    }
                 }
                 sender.Client.Close();
             }

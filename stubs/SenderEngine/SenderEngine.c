@@ -5,7 +5,12 @@
  * entry points declared in src/SenderEngineInterop.cs and speaks a small text
  * protocol over one TCP connection to the receiver stand-in (stubs/Receiver),
  * so that the program's jobs (connect, PIN, pause, window layout, backchannel
- * input, file transfer, logs, crash handler) can run.
+ * input, file transfer, logs, crash handler) can run. It has no TLS: a
+ * conntcps:// URL (a receiver's SecureUrl) is connected to as plain TCP.
+ *
+ * Each transfer begins with a progress report of 0 bytes of its size and ends
+ * with one report of completion or one transfer error; one still unfinished
+ * when the connection ends gets -60001, before the error callback.
  *
  * Protocol: UTF-8 lines ending in "\n" (a trailing "\r" is stripped).
  *   engine -> receiver: HELLO <name> | PIN <code> | PUT <size> <name> |
@@ -69,9 +74,11 @@ struct Ctx {
     volatile SOCKET sock;
     volatile LONG stop, disconnecting, shutDown, connected, backchannel, bcReported;
     int receivers, pinLength, pinLegacy;    /* from OK and PIN */
+    int winState;               /* last RequestWindowStateChange */
     struct {                    /* file transfer, one at a time */
         int dir, tid, nextTid;  /* dir: 0 = idle, DIR_SEND or DIR_RECEIVE */
         volatile LONG cancel;
+        int announce;           /* download: its 0-byte report is due */
         HANDLE file;            /* download only, from here on */
         int fileId;
         long long size, done, discard;  /* discard: bytes of a cancelled one */
@@ -196,15 +203,32 @@ static void end_transfer(Ctx *c)
     c->xfer.file = INVALID_HANDLE_VALUE;
     c->xfer.dir = 0;
     c->xfer.cancel = 0;
+    c->xfer.announce = 0;
     LeaveCriticalSection(&c->lock);
 }
 
-/* Engine thread: stops a download that RequestCancelTransfer marked. */
+/* A download is complete: its file is kept. */
+static void keep_download(Ctx *c)
+{
+    CloseHandle(c->xfer.file);
+    c->xfer.file = INVALID_HANDLE_VALUE;
+    c->xfer.dir = 0;
+}
+
+/* Engine thread: reports 0 bytes of a download that RequestFileReceive took
+ * (an empty one is complete with it), and stops one that RequestCancelTransfer
+ * marked. */
 static void poll_download(Ctx *c)
 {
     int tid = 0;
 
     EnterCriticalSection(&c->lock);
+    if (c->xfer.dir == DIR_RECEIVE && c->xfer.announce) {
+        c->xfer.announce = 0;
+        if (c->xfer.size == 0) keep_download(c);
+        FIRE(c, S_PROG, ProgCb, c->xfer.tid, TRANSFER_FILE, DIR_RECEIVE, c->xfer.base,
+             c->xfer.path, c->xfer.fileId, c->xfer.size, 0LL);
+    }
     if (c->xfer.dir == DIR_RECEIVE && c->xfer.cancel) {
         tid = c->xfer.tid;
         c->xfer.discard += c->xfer.size - c->xfer.done;
@@ -238,9 +262,7 @@ static void on_chunk(Ctx *c, const char *data, int n)
             c->xfer.discard = size - done;  /* drop the rest of it */
             end_transfer(c);
         } else if (done >= size) {
-            CloseHandle(c->xfer.file);      /* complete: keep the file */
-            c->xfer.file = INVALID_HANDLE_VALUE;
-            c->xfer.dir = 0;
+            keep_download(c);
         }
     }
     LeaveCriticalSection(&c->lock);
@@ -250,7 +272,26 @@ static void on_chunk(Ctx *c, const char *data, int n)
         FIRE(c, S_PROG, ProgCb, tid, TRANSFER_FILE, DIR_RECEIVE, base, path, id, size, done);
 }
 
-/* Upload thread: PUT, then CHUNK frames with a progress report after each. */
+/* Upload thread: a progress report (err 0) or the error that ends the upload,
+ * while it is still the current transfer; the last report ends it. Under the
+ * lock, so that none comes after the engine thread ended it with the
+ * connection. */
+static void upload_report(Ctx *c, int tid, const wchar_t *base, long long size,
+                          long long sent, int err)
+{
+    EnterCriticalSection(&c->lock);
+    if (c->xfer.dir == DIR_SEND && c->xfer.tid == tid) {
+        if (err || sent >= size) end_transfer(c);  /* a new one may start */
+        if (err)
+            FIRE(c, S_XERR, XerrCb, tid, err);
+        else
+            FIRE(c, S_PROG, ProgCb, tid, TRANSFER_FILE, DIR_SEND, base, c->upPath, 0, size, sent);
+    }
+    LeaveCriticalSection(&c->lock);
+}
+
+/* Upload thread: PUT and a report of 0 bytes (an empty file's one report, which
+ * completes it), then CHUNK frames with a progress report after each. */
 static DWORD WINAPI upload_thread(LPVOID arg)
 {
     Ctx *c = arg;
@@ -267,6 +308,8 @@ static DWORD WINAPI upload_thread(LPVOID arg)
     if (f == INVALID_HANDLE_VALUE || !buf || !GetFileSizeEx(f, &li)
             || send_linef(c, "PUT %lld %s", size = li.QuadPart, name))
         err = ERR_TRANSFER_FAILED;
+    else
+        upload_report(c, tid, base, size, 0, 0);
     while (!err && sent < size) {
         if (c->xfer.cancel) {
             err = ERR_TRANSFER_CANCEL;
@@ -276,24 +319,15 @@ static DWORD WINAPI upload_thread(LPVOID arg)
         } else {
             snprintf(hdr, sizeof hdr, "CHUNK %lu\n", (unsigned long)got);
             if (send_frame(c, hdr, buf, (int)got)) break;   /* connection gone */
-            if ((sent += got) >= size)
-                end_transfer(c);    /* before the last report, so a new one may start */
-            FIRE(c, S_PROG, ProgCb, tid, TRANSFER_FILE, DIR_SEND, base, c->upPath, 0, size, sent);
+            upload_report(c, tid, base, size, sent += got, 0);
             continue;
         }
         send_linef(c, "ABORT");
     }
     if (!err && sent < size) err = ERR_TRANSFER_FAILED;
-    if (!err && size == 0) {    /* empty file: one report of 0 of 0 */
-        end_transfer(c);
-        FIRE(c, S_PROG, ProgCb, tid, TRANSFER_FILE, DIR_SEND, base, c->upPath, 0, 0LL, 0LL);
-    }
     if (f != INVALID_HANDLE_VALUE) CloseHandle(f);
     free(buf);
-    if (err) {
-        end_transfer(c);
-        FIRE(c, S_XERR, XerrCb, tid, err);
-    }
+    if (err) upload_report(c, tid, base, size, sent, err);
     return 0;
 }
 
@@ -386,7 +420,7 @@ static void on_ok(Ctx *c, int n)
 
     c->receivers = n;
     if (c->connected) {         /* a later OK only updates the count */
-        FIRE(c, S_WIN, WinCb, 0, n);
+        FIRE(c, S_WIN, WinCb, c->winState, n);
         return;
     }
     if (getsockname(c->sock, (struct sockaddr *)&sa, &salen) == 0)
@@ -421,6 +455,7 @@ static int dispatch(Ctx *c, const char *line)
     } else if ((a = cmd_arg(line, "HID"))) {
         on_hid(c, a);
     } else if ((a = cmd_arg(line, "FAIL")) && sscanf(a, "%d", &i1) == 1) {
+        poll_download(c);       /* its 0-byte report first */
         EnterCriticalSection(&c->lock);
         if (c->xfer.dir == DIR_RECEIVE && c->xfer.fileId == i1) {
             tid = c->xfer.tid;
@@ -470,9 +505,13 @@ static DWORD WINAPI engine_thread(LPVOID arg)
     send_linef(c, "HELLO %s", line);
     while (read_line(c, line, sizeof line) >= 0 && dispatch(c, line) == 0) {
     }
-    /* over: drop an unfinished download, then report how it ended */
+    /* over: end an unfinished transfer with an error, then report how it ended */
+    poll_download(c);
     EnterCriticalSection(&c->lock);
-    if (c->xfer.dir == DIR_RECEIVE) end_transfer(c);
+    if (c->xfer.dir != 0) {
+        end_transfer(c);
+        FIRE(c, S_XERR, XerrCb, c->xfer.tid, ERR_TRANSFER_FAILED);
+    }
     LeaveCriticalSection(&c->lock);
     close_sock(c);
     c->connected = 0;
@@ -481,14 +520,18 @@ static DWORD WINAPI engine_thread(LPVOID arg)
     return 0;
 }
 
-/* Splits "conntcp://host:port" into c->host and c->port. */
+/* Splits "conntcp://host:port" (or conntcps://, as plain TCP) into c->host and
+ * c->port. */
 static int parse_url(Ctx *c, const wchar_t *url)
 {
-    char u[512], *host = u + 10, *colon, *end;
+    char u[512], *host, *colon, *end;
     long port;
 
     w2u(url, u, sizeof u);
-    if (_strnicmp(u, "conntcp://", 10) != 0 || !(colon = strrchr(host, ':'))
+    if (_strnicmp(u, "conntcp://", 10) == 0) host = u + 10;
+    else if (_strnicmp(u, "conntcps://", 11) == 0) host = u + 11;
+    else return -1;
+    if (!(colon = strrchr(host, ':'))
             || colon == host || colon - host >= (int)sizeof c->host)
         return -1;
     port = strtol(colon + 1, &end, 10);
@@ -696,6 +739,7 @@ API int WINAPI ChangeSenderMachineName(Ctx *c, const wchar_t *machineName)
 API int WINAPI RequestWindowStateChange(Ctx *c, int newState)
 {
     ENTER(-1, "RequestWindowStateChange %d", newState);
+    c->winState = newState;
     FIRE(c, S_WIN, WinCb, newState, c->receivers);
     return 0;
 }
@@ -760,6 +804,7 @@ API int WINAPI RequestFileReceive(Ctx *c, const wchar_t *baseName, int fileId,
             c->xfer.fileId = fileId;
             c->xfer.size = fileSize;
             c->xfer.done = 0;
+            c->xfer.announce = 1;   /* by the engine thread, not inside this call */
         }
         if (c->xfer.file == INVALID_HANDLE_VALUE) end_transfer(c);
         LeaveCriticalSection(&c->lock);

@@ -1,6 +1,6 @@
 // Stand-in for AutoUpdater.NET (not served by any package registry here): reads the update XML,
-// tells the caller whether a newer version is there, and downloads and starts it on request. It
-// has no dialog of its own; the caller shows the answer.
+// tells the caller whether a newer version is there, and downloads and starts it on request, then
+// ends this process. It has no dialog of its own; the caller shows the answer.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -75,7 +75,8 @@ namespace AutoUpdaterDotNET
         }
 
         /// <summary>
-        /// Downloads the offered file into the temp folder and starts it; a failure throws.
+        /// Downloads the offered file into the temp folder, starts it and ends this process, which
+        /// holds the program's files; a failure throws.
         /// </summary>
         public static void DownloadUpdate()
         {
@@ -86,6 +87,7 @@ namespace AutoUpdaterDotNET
                 client.DownloadFile(url, path);
             }
             Process.Start(path);
+            Environment.Exit(0);
         }
 
         private static void RaiseCheckForUpdate(UpdateInfoEventArgs args)
@@ -111,7 +113,8 @@ namespace AutoUpdaterDotNET
                     IsUpdateAvailable = current > installed,
                     CurrentVersion = current,
                     InstalledVersion = installed,
-                    Mandatory = (bool?)item.Element("mandatory") ?? false,
+                    // A missing or empty <mandatory> is not mandatory.
+                    Mandatory = !string.IsNullOrWhiteSpace((string)item.Element("mandatory")) && (bool)item.Element("mandatory"),
                     DownloadURL = (string)item.Element("url"),
                 };
             }
