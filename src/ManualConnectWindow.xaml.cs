@@ -12,6 +12,7 @@ namespace ConnectivitySender
     public partial class ManualConnectWindow : Window
     {
         public Rect MonitorBound { get; set; }
+        public string SenderName { get; set; }
 
         /// <summary>
         /// Called with the typed address (address or address:port) when Connect is pressed.
@@ -38,12 +39,7 @@ namespace ConnectivitySender
                 this.Left = this.MonitorBound.Left + this.MonitorBound.Width - this.ActualWidth;
             }
 
-            string senderName = Properties.Settings.Default.MachineName;
-            if (string.IsNullOrWhiteSpace(senderName))
-            {
-                senderName = Environment.MachineName;
-            }
-            this.CaptionGrid.Background = new SolidColorBrush(SenderColor.GetColor(senderName));
+            this.CaptionGrid.Background = new SolidColorBrush(SenderColor.GetColor(this.SenderName));
 
             // The address of the last manual connection that succeeded.
             this.AddressTextBox.Text = Properties.Settings.Default.LastManualIp;

@@ -1292,6 +1292,7 @@ namespace ConnectivitySender
                 manualConnectWindow = new ManualConnectWindow()
                 {
                     MonitorBound = GetMonitorBound(),
+                    SenderName = GetMachineName(),
                     Owner = this,
                 };
 
