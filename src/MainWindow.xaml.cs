@@ -288,8 +288,8 @@ namespace ConnectivitySender
 		/// </summary>
 		private void SsdpStartTimer_Tick(object sender, EventArgs e)
 		{
-			// A failure keeps the timer running at the same interval; after 10 failed ticks it
-			// gives up until the next resume or address change restarts it.
+			// A failure keeps the timer running, at the 1000 ms default from then on; after 10
+			// failed ticks it gives up until the next resume or address change restarts it.
 			if (StartSsdpLocator()) {
 				// 制御開始成功
 
@@ -302,6 +302,7 @@ namespace ConnectivitySender
 
 				// ローカルIPアドレスの更新を行う
 				IpAddressList.UpdateIpAddressList();
+				ssdpStartTimer.Interval = TimeSpan.FromMilliseconds(1000);
 
 				// リトライ回数をカウント
 				ssdpStartRetryCount++;

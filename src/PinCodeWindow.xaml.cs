@@ -145,9 +145,9 @@ namespace ConnectivitySender
             {
                 return;
             }
-            // The commas inside the class also let ',' through; in legacy mode the digit check
-            // below rejects it.
-            var regex = new System.Text.RegularExpressions.Regex(@"^[A-Z,a-z,0-9,#+=*]{1}$");
+            // Letters, digits and #+=* are accepted; in legacy mode the digit check below keeps
+            // the digits only.
+            var regex = new System.Text.RegularExpressions.Regex(@"^[A-Za-z0-9#+=*]{1}$");
             if (!regex.IsMatch(e.Text.Substring(0, 1)))
             {
                 return;

@@ -268,6 +268,7 @@ namespace ConnectivitySender
             // 転送進捗ウインドウを閉じる処理
             CloseTransferProgressWindow();
             CloseTransferCompleteWindow();
+            transferInfo = null;
             DisableTransferButtons();
 
             // 再生/一時停止ボタンの更新タイマーのキャンセル
@@ -791,10 +792,13 @@ namespace ConnectivitySender
             // change the active target.
             targetReceiver = dev.Clone();
             targetReceiver.Connecting = true;
-            // If StartSender returns IntPtr.Zero, no callbacks are registered and no error is
-            // raised. The window then stays in sending mode with the spinner showing until the
-            // user acts.
+            // If StartSender returns IntPtr.Zero, no callbacks are registered, so the failure is
+            // shown as a failed connection and the window returns to the list.
             this.StartService(targetReceiver.Url);
+            if (senderContext == IntPtr.Zero)
+            {
+                DisplayErrorAndSwitchToListMode(-21004);
+            }
         }
 
         private void GetCaptureArea(out int offsetX, out int offsetY, out int captureWidth, out int captureHeight)

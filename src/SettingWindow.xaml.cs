@@ -115,7 +115,7 @@ namespace ConnectivitySender {
 			};
 			if (!VenderConfig.UseTrayIcon) {
 				legalNoticeWindow.Width = Math.Max(this.Width, legalNoticeWindow.Width);
-				legalNoticeWindow.Height = Math.Max(this.Height, legalNoticeWindow.Height);
+				legalNoticeWindow.MinHeight = Math.Max(this.ActualHeight, legalNoticeWindow.MinHeight);
 			}
 			legalNoticeWindow.ShowDialog();
 		}

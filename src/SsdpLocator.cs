@@ -84,10 +84,12 @@ namespace ConnectivitySender
                 }
                 catch (Exception)
                 {
-                    // The locator that failed is unhooked and never added to the list. Locators
-                    // started before it stay in the list and keep listening until Stop is called.
+                    // The locator that failed is unhooked, disposed and never added to the list.
+                    // Locators started before it stay in the list and keep listening until Stop is
+                    // called.
                     locator.DeviceAvailable -= SsdpLocator_DeviceAvailable;
                     locator.DeviceUnavailable -= SsdpLocator_DeviceUnavailable;
+                    locator.Dispose();
                     return false;
                 }
                 locatorList.Add(locator);
@@ -176,7 +178,8 @@ namespace ConnectivitySender
                         // SSDP広告情報からデバイス情報の取得
                         SsdpDevice device = await e.DiscoveredDevice.GetDeviceInfo();
                         SsdpReceiverDev dev = MakeSsdpReceiverDevice(device);
-                        if (dev != null && addHandler != null)
+                        // A locator stopped while the description was fetched reports nothing.
+                        if (dev != null && addHandler != null && locatorList != null && locatorList.Contains(sender as SsdpDeviceLocator))
                         {
                             addHandler(this, dev);
                         }
